@@ -1,0 +1,11 @@
+// ReSharper disable InconsistentNaming
+
+namespace vStripsStart.BuiltinServerComms
+{
+    public enum ConnectionColour
+    {
+        Red,
+        Blue,
+        Green
+    }
+}

@@ -1,0 +1,16 @@
+#region using
+
+
+#endregion
+
+namespace vStripsStart.BuiltinServerComms
+{
+    public enum TypeOfConnection
+    {
+        Unknown,
+        Live,
+        Sweatbox,
+        TestLive,
+        TestSweatbox
+    };
+}

@@ -12,9 +12,9 @@ namespace vStripsStart
 {
     class NewUpdater : UpdaterBase
     {
-        private vStripsComms.vStripsCommsHttp serverComms = new vStripsComms.vStripsCommsHttp()
+        private BuiltinServerComms.vStripsCommsHttp serverComms = new BuiltinServerComms.vStripsCommsHttp()
             {
-                ConnectionType = vStripsComms.TypeOfConnection.admin,
+                ConnectionType = BuiltinServerComms.TypeOfConnection.admin,
                 ThisVersion = "0.0.0.0",
                 UseRealHub = false,
             };
@@ -35,7 +35,7 @@ namespace vStripsStart
             {
                 serverComms.UniqueId = uid;
 
-                vStripsComms.vStripsCommsHttp.CommsDebug += ServerComms_CommsDebug;
+                BuiltinServerComms.vStripsCommsHttp.CommsDebug += ServerComms_CommsDebug;
                 serverComms.ManagementReadyEvent += ServerComms_ManagementReadyEvent;
                 serverComms.ManifestReceivedEvent += ServerComms_ManifestReceivedEvent;
                 serverComms.FileReceivedEvent += ServerComms_FileReceivedEvent;
@@ -62,7 +62,7 @@ namespace vStripsStart
         {
             serverComms.Stop();
 
-            vStripsComms.vStripsCommsHttp.CommsDebug -= ServerComms_CommsDebug;
+            BuiltinServerComms.vStripsCommsHttp.CommsDebug -= ServerComms_CommsDebug;
         }
 
         public override void SendTraceData(string traceId, string traceData)

@@ -6,6 +6,7 @@ namespace vStripsStart.BuiltinServerComms
     {
         Red,
         Blue,
-        Green
+        Green,
+        Amber
     }
 }

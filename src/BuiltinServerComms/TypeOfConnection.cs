@@ -11,6 +11,7 @@ namespace vStripsStart.BuiltinServerComms
         Live,
         Sweatbox,
         TestLive,
-        TestSweatbox
+        TestSweatbox,
+        admin
     };
 }

@@ -1,0 +1,16 @@
+using Xunit;
+
+namespace vStripsStart.Tests
+{
+    public class LibraryTesterTests
+    {
+        // The vStripsComms.dll beside the tests has the HTTP comms at file version 2.0.0.0.
+        [Fact]
+        public void HasHttpUpToTheLibrarysFileVersion()
+        {
+            Assert.True(new LibraryTester().HasHttp(0x01FF0000));
+            Assert.True(new LibraryTester().HasHttp(0x02000000));
+            Assert.False(new LibraryTester().HasHttp(0x02000001));
+        }
+    }
+}

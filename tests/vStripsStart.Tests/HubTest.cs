@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -102,16 +101,10 @@ namespace vStripsStart.Tests
         // as a user would; returns the status line it ended with.
         protected string RunStarter(string uid, bool runningAsAdmin, string traceId, Action whileOpen = null)
         {
-            string status = null;
             string text = null;
-
-            Trace.Listeners.OfType<TraceDataListener>().ToList().ForEach(Trace.Listeners.Remove);
-            Program.TraceId = traceId;
-
-            var log = new List<string>();
             var ended = new ManualResetEventSlim();
 
-            vStripsCommsHttp.CommsDebug += (TraceLevel level, string message, List<string> l, string caller) => { lock (log) log.Add(caller + " " + message); };
+            Program.TraceId = traceId;
             uiJobs.Add(() =>
             {
                 var form = new Form1(uid, runningAsAdmin, null);
@@ -124,7 +117,6 @@ namespace vStripsStart.Tests
                     if (text.Contains("up to date") || text.Contains("needed"))
                     {
                         timer.Stop();
-                        status = text;
                         whileOpen?.Invoke();
                         form.Close();
                     }
@@ -134,9 +126,9 @@ namespace vStripsStart.Tests
                 ended.Set();
             });
 
-            Assert.True(ended.Wait(40000), "The starter did not end: " + text + string.Join("\n", log));
+            Assert.True(ended.Wait(40000), "The starter did not end: " + text);
 
-            return status;
+            return text;
         }
 
         private static string newFolder()

@@ -19,6 +19,7 @@ namespace Hub
         public const string DefaultGroup = "DEFAULT";
 
         private static readonly TimeSpan sessionTimeout = TimeSpan.FromSeconds(15);
+        private static readonly string[] fileCommands = { "manifest", "file", "files", "putfile", "removefile" };
         private static readonly string[] userCommands = { "users", "usergroup", "adduserflag", "removeuserflag", "addusername", "removeusername", "fixusername", "permission", "removeusers", "consolidate", "unconsolidate" };
 
         private class Session
@@ -155,8 +156,8 @@ namespace Hub
 
             var text = Encoding.UTF8.GetString(body);
             var lines = text.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            var table = readTable();
-            var entry = table.FirstOrDefault(e => e[0] == name);
+            var table = fileCommands.Contains(command) ? readTable() : null;
+            var entry = table?.FirstOrDefault(e => e[0] == name);
 
             switch (command)
             {

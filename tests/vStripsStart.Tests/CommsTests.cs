@@ -74,10 +74,12 @@ namespace vStripsStart.Tests
 
             a.RealName = "Alice Smith";
             a.ProcessMessage("WHO");
-            Thread.Sleep(500);
-            a.RequestControllers();
-            WaitFor(() => controllers != null, "the controllers");
-            Assert.Contains("EGLL_TWR|Alice Smith|uidA", controllers);
+            WaitFor(() =>
+            {
+                a.RequestControllers();
+                Thread.Sleep(200);
+                return controllers != null && controllers.Contains("EGLL_TWR|Alice Smith|uidA");
+            }, "the new name in the controllers");
             Assert.Contains("EGLL_GND|Bob|uidB", controllers);
 
             a.AddDynamicControlFlag("uidB", "Verbose");

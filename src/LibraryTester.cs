@@ -29,7 +29,7 @@ namespace vStripsStart
 
                 if (reply)
                 {
-                    FileVersionInfo fvi = FileVersionInfo.GetVersionInfo("vStripsComms.dll");
+                    FileVersionInfo fvi = FileVersionInfo.GetVersionInfo(a.Location);
                     String[] ver = fvi.FileVersion.Split('.');
 
                     uint libVer = uint.Parse(ver[0]);

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using Xunit;
 
 namespace vStripsStart.Tests
@@ -11,6 +13,21 @@ namespace vStripsStart.Tests
             Assert.True(new LibraryTester().HasHttp(0x01FF0000));
             Assert.True(new LibraryTester().HasHttp(0x02000000));
             Assert.False(new LibraryTester().HasHttp(0x02000001));
+        }
+
+        [Fact]
+        public void HasHttpFromAnotherWorkingDirectory()
+        {
+            var folder = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Path.GetTempPath();
+            try
+            {
+                Assert.True(new LibraryTester().HasHttp(0x02000000));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = folder;
+            }
         }
     }
 }

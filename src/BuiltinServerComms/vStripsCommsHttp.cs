@@ -19,7 +19,7 @@ namespace vStripsStart.BuiltinServerComms
 
         private enum trigger { Start, ReadyToPoll, ReadyToLogin, ReadyToJoin, Failed, PassedAuth1, PassedAuth2, PassedPoll, PassedLogin, PassedJoin, PassedDeauth, Stop, RequestManifest, PassedRequestManifest, RequestUsers, PassedRequestUsers };
         StateMachine.StateMachine myMachine = new StateMachine.StateMachine();
-        private bool pollInPogress = false;
+        private bool pollInProgress = false;
         private object pollLock = new object();
         private HubClientHttp client = null;
         private string serverType = null;
@@ -553,10 +553,10 @@ namespace vStripsStart.BuiltinServerComms
 
             lock (pollLock)
             {
-                doIt = (pollInPogress == false);
+                doIt = (pollInProgress == false);
                 if (doIt)
                 {
-                    pollInPogress = true;
+                    pollInProgress = true;
                 }
             }
 
@@ -582,7 +582,7 @@ namespace vStripsStart.BuiltinServerComms
 
                 lock (pollLock)
                 {
-                    pollInPogress = false;
+                    pollInProgress = false;
                 }
             }
         }

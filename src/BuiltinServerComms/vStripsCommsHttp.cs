@@ -915,9 +915,7 @@ namespace vStripsStart.BuiltinServerComms
                     tasks.Add(client.RequestFile(nextName));
                 }
 
-                var t = tasks.ToArray();
-
-                var completedTaskIndex = Task.WaitAny(t);
+                var completedTaskIndex = Task.WaitAny(tasks.ToArray());
 
                 var data = await tasks[completedTaskIndex];
                 var name = taskFiles[completedTaskIndex];

@@ -1,8 +1,3 @@
-#region using
-
-
-#endregion
-
 namespace vStripsStart.BuiltinServerComms
 {
     public enum TypeOfConnection

@@ -27,7 +27,8 @@ namespace vStripsStart.Tests
             Assert.Contains("Processing Batch Data for NOTES", TraceData("run1"));
             Assert.DoesNotContain("for CURRENT", TraceData("run1"));
 
-            // Closed, the starter has signed out: what it traces now is refused by the hub.
+            // Closed, the starter signs out: what it traces once that is done is refused by the hub.
+            Thread.Sleep(1000);
             Program.StartupTracer.WriteLine(TraceLevel.Info, "after closing", "test");
             Thread.Sleep(1000);
             Assert.DoesNotContain("after closing", TraceData("run1"));
